@@ -68,6 +68,7 @@ namespace UniLib.Modules
         private CMBoardStatus _status;
         private string _version = "-------------";
         public GpioController GPIOCtrl;
+        public Func<I2cConnectionSettings, I2cDevice> CreateI2cDevice = I2cDevice.Create;
         private Dictionary<int, Pca95x4> _gpioChips = new Dictionary<int, Pca95x4>();
         private Dictionary<string, CMBoardLedCfg> _lefCfgs = new Dictionary<string, CMBoardLedCfg>();
 
@@ -180,7 +181,7 @@ namespace UniLib.Modules
                 // "no hardware" signal.
                 if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
-                    GPIOCtrl = new GpioController();
+                    GPIOCtrl ??= new GpioController();
                 }
                 foreach (CMBoardGPIOCfg cfg in _sysCfg.GPIOList)
                 {
@@ -209,7 +210,7 @@ namespace UniLib.Modules
                                 if (!_gpioChips.ContainsKey(cfg.ID))
                                 {
                                     I2cConnectionSettings connsetting = new I2cConnectionSettings(_sysCfg.I2CAddresses[cfg.I2CIndex], cfg.Addr);
-                                    I2cDevice i2cDevice = I2cDevice.Create(connsetting);
+                                    I2cDevice i2cDevice = CreateI2cDevice(connsetting);
                                     _gpioChips[cfg.ID] = new Pca95x4(i2cDevice);
                                 }
                                 Pca95x4 pCA95X4 = _gpioChips[cfg.ID];
