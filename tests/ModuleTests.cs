@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using UniLib.Common;
 using UniLib.DataDef;
+using UniLib.Modules;
 using Xunit;
 
 namespace CMBoardTests
@@ -25,6 +29,53 @@ namespace CMBoardTests
             Assert.Equal("主控板", bench.Board.GetName());
             Assert.StartsWith("CMBoard_V", bench.Board.GetVersion());
             Assert.Equal(10, bench.Board.GetMtdItems().Single(m => m.Name == "BCD").Params[0].MaxValue);
+        }
+
+        [Fact]
+        public void SavedPinListIsInTheFileAndReadBackByANewInit()
+        {
+            using Bench bench = new Bench();
+            List<CMBoardGPIOCfg> pins = bench.Board.cfg().Select(s => s.Cfg).ToList();
+            pins.RemoveAt(pins.Count - 1);
+            pins[0].Comment = "edited";
+            Assert.True(bench.Board.SaveCMBoardSysCfg(pins));
+            Assert.Contains("edited", File.ReadAllText(bench.SysCfg));
+
+            using Bench again = new Bench(bench.Dir);
+            List<CMBoardGPIOStatus> read = again.Board.cfg();
+            Assert.Equal(pins.Count, read.Count);
+            Assert.Equal("edited", read[0].Cfg.Comment);
+        }
+
+        [Fact]
+        public void RunRaisesTheRtcErrorHereAndNoHealthError()
+        {
+            using Bench bench = new Bench();
+            bench.Board.Run();
+            Assert.True(Bench.WaitFor(() => ErrorHandler.GetInstance().IsError(150, 110)));
+            foreach (uint id in new uint[] { 100, 101, 102 })
+            {
+                Assert.False(ErrorHandler.GetInstance().IsError(150, id));
+            }
+            Assert.NotNull(bench.Board.SN);
+        }
+
+        [Fact]
+        public void DiagnoseReportsUntilStopped()
+        {
+            using Bench bench = new Bench();
+            List<DiagnosticsInfo> reports = new List<DiagnosticsInfo>();
+            Assert.True(bench.Board.BeginDiagnose(info => { lock (reports) reports.Add(info); }).Success);
+            Assert.True(Bench.WaitFor(() => reports.Count >= 2));
+            Assert.True(bench.Board.StopDiagnose().Success);
+            int count = reports.Count;
+            DiagnosticsInfo last = reports[count - 1];
+            Assert.Same(last, bench.Board.GetDiagnosticsInfo());
+            Assert.Equal("主控板", last.Name);
+            Assert.InRange(last.MemoryUsage, 0.0, 100.0);
+            Assert.InRange(last.DiskUsage, 0.0, 100.0);
+            Thread.Sleep(1500);
+            Assert.Equal(count, reports.Count);
         }
     }
 }
