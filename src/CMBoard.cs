@@ -389,13 +389,13 @@ namespace UniLib.Modules
                 {
                     // Each pulse drives BitStep to its active level for 100 ms and then back; the
                     // step count assumes one position per pulse.
-                    SetGPIO(_status.BCD.BitStep, _status.BCD.BitStep.IsReverse);
-                    Thread.Sleep(100);
                     SetGPIO(_status.BCD.BitStep, !_status.BCD.BitStep.IsReverse);
+                    Thread.Sleep(100);
+                    SetGPIO(_status.BCD.BitStep, _status.BCD.BitStep.IsReverse);
                     Thread.Sleep(100);
                 }
                 Log.Info($"<{_sysCfg.Name}> Step BCD(range={range}) value from {val} to {value}, step {diff} times");
-                // ret is never set to true, so a completed step sequence still returns false.
+                ret = true;
                 return ret;
             }
             catch (Exception er)
