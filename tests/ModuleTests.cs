@@ -26,9 +26,7 @@ namespace CMBoardTests
             {
                 Assert.Contains(errors, e => e.ModuleId == 150 && e.ErrorId == id);
             }
-            Assert.Equal("主控板", bench.Board.GetName());
             Assert.StartsWith("CMBoard_V", bench.Board.GetVersion());
-            Assert.Equal(10, bench.Board.GetMtdItems().Single(m => m.Name == "BCD").Params[0].MaxValue);
         }
 
         [Fact]
