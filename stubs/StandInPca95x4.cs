@@ -52,9 +52,8 @@ namespace Stubs
             {
                 byte config = _registers[3];
                 byte pins = (byte)((_levels & config) | (_registers[1] & ~config));
-                // Polarity inversion applies to the pins configured as inputs.
-                _registers[0] = (byte)(pins ^ (_registers[2] & config));
-                buffer.Fill(_registers[_pointer]);
+                // The input port is the pins' levels, with polarity inversion on the pins configured as inputs.
+                buffer.Fill(_pointer == 0 ? (byte)(pins ^ (_registers[2] & config)) : _registers[_pointer]);
             }
         }
         public override void WriteRead(ReadOnlySpan<byte> writeBuffer, Span<byte> readBuffer) => throw new NotSupportedException();
