@@ -491,13 +491,16 @@ namespace UniLib.Modules
         }
         private void ChangeDirection(CMBoardGPIOCfg gpio, PinMode mode)
         {
-            if (gpio.Addr == 0)
+            lock (this)
             {
-                GPIOCtrl.SetPinMode(gpio.BitIndex, mode);
-            }
-            else
-            {
-                _gpioChips[gpio.ID].WriteBit(Register.Configuration, gpio.BitIndex, mode != PinMode.Output);
+                if (gpio.Addr == 0)
+                {
+                    GPIOCtrl.SetPinMode(gpio.BitIndex, mode);
+                }
+                else
+                {
+                    _gpioChips[gpio.ID].WriteBit(Register.Configuration, gpio.BitIndex, mode != PinMode.Output);
+                }
             }
         }
         public void SetRunState(RUNState state)
