@@ -30,13 +30,13 @@ namespace UniLib.Modules
         private bool _disposed = false;
         public uint CM4DeviceModuleId { get; set; } = 150;
 
-        private CM4Device cM4Device = new CM4Device();
+        private CM4Device cm4Device = new CM4Device();
         public RespMsg BeginDiagnose(Action<DiagnosticsInfo> callback)
         {
             RespMsg result = new RespMsg();
             try
             {
-                return cM4Device.BeginDiagnose(_sysCfg.Name, callback);
+                return cm4Device.BeginDiagnose(_sysCfg.Name, callback);
             }
             catch (Exception ex)
             {
@@ -47,14 +47,14 @@ namespace UniLib.Modules
         }
         public DiagnosticsInfo GetDiagnosticsInfo()
         {
-            return cM4Device.diagnosticsInfo;
+            return cm4Device.diagnosticsInfo;
         }
         public RespMsg StopDiagnose()
         {
             RespMsg result = new RespMsg();
             try
             {
-                return cM4Device.StopDiagnose();
+                return cm4Device.StopDiagnose();
             }
             catch (Exception ex)
             {
@@ -70,7 +70,7 @@ namespace UniLib.Modules
         public GpioController GPIOCtrl;
         public Func<I2cConnectionSettings, I2cDevice> CreateI2cDevice = I2cDevice.Create;
         private Dictionary<int, Pca95x4> _gpioChips = new Dictionary<int, Pca95x4>();
-        private Dictionary<string, CMBoardLedCfg> _lefCfgs = new Dictionary<string, CMBoardLedCfg>();
+        private Dictionary<string, CMBoardLedCfg> _ledCfgs = new Dictionary<string, CMBoardLedCfg>();
 
         private CMBoardGPIOCfg led_red = new CMBoardGPIOCfg() { Addr = 0, BitIndex = 11 };
         private CMBoardGPIOCfg led_green = new CMBoardGPIOCfg() { Addr = 0, BitIndex = 26 };
@@ -92,22 +92,22 @@ namespace UniLib.Modules
                     CMBoardGPIOCfg cfg = _sysCfg.GPIOList.FirstOrDefault(a => a.ID == io.Cfg.ID && a.BitIndex == io.Cfg.BitIndex);
                     if (cfg != null)
                     {
-                        CMBoardGPIOStatus newiio = new CMBoardGPIOStatus();
+                        CMBoardGPIOStatus newio = new CMBoardGPIOStatus();
                         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                         {
                             // On Windows no pins are opened, so the configured default stands in
                             // for the live value.
-                            newiio.ActValue = cfg.DefValue ^ cfg.IsReverse;
+                            newio.ActValue = cfg.DefValue ^ cfg.IsReverse;
                         }
                         else
                         {
-                            newiio.ActValue = GetGPIO(cfg) ^ cfg.IsReverse;
+                            newio.ActValue = GetGPIO(cfg) ^ cfg.IsReverse;
                         }
-                        newiio.SetValue = io.SetValue;
+                        newio.SetValue = io.SetValue;
                         // The config is cloned so callers editing the returned list do not change
                         // the live configuration.
-                        newiio.Cfg = mConfig.Clone(cfg);
-                        result.Add(newiio);
+                        newio.Cfg = mConfig.Clone(cfg);
+                        result.Add(newio);
                     }
                 }
             }
@@ -213,15 +213,15 @@ namespace UniLib.Modules
                                     I2cDevice i2cDevice = CreateI2cDevice(connsetting);
                                     _gpioChips[cfg.ID] = new Pca95x4(i2cDevice);
                                 }
-                                Pca95x4 pCA95X4 = _gpioChips[cfg.ID];
+                                Pca95x4 gpioChip = _gpioChips[cfg.ID];
                                 // On the expander a Configuration bit of true makes the pin an
                                 // input, hence the inverted test.
-                                pCA95X4.WriteBit(Register.Configuration, cfg.BitIndex, cfg.PinMode != PinMode.Output);
+                                gpioChip.WriteBit(Register.Configuration, cfg.BitIndex, cfg.PinMode != PinMode.Output);
                                 if (cfg.PinMode == PinMode.Output)
                                 {
                                     // The output level is written after the direction so the pin
                                     // takes the configured default, with IsReverse applied.
-                                    pCA95X4.WriteBit(Register.OutputPort, cfg.BitIndex, cfg.DefValue ^ cfg.IsReverse);
+                                    gpioChip.WriteBit(Register.OutputPort, cfg.BitIndex, cfg.DefValue ^ cfg.IsReverse);
                                 }
                             }
                         }
@@ -256,7 +256,7 @@ namespace UniLib.Modules
                 }
                 foreach (CMBoardLedCfg led in _sysCfg.LedList)
                 {
-                    _lefCfgs[led.Name] = led;
+                    _ledCfgs[led.Name] = led;
                 }
                 // The monitor threads start before the BCD pins are resolved, so they must not
                 // rely on the BCD fields.
@@ -416,10 +416,10 @@ namespace UniLib.Modules
         {
             if (GPIOCtrl == null)
                 return Task.FromResult("ff0000ff");
-            string r1 = GetGPIO(led_red) ? "ff" : "00";
-            string r2 = GetGPIO(led_green) ? "ff" : "00";
-            string r3 = GetGPIO(led_blue) ? "ff" : "00";
-            return Task.FromResult(r1 + r2 + r3 + "ff");
+            string red = GetGPIO(led_red) ? "ff" : "00";
+            string green = GetGPIO(led_green) ? "ff" : "00";
+            string blue = GetGPIO(led_blue) ? "ff" : "00";
+            return Task.FromResult(red + green + blue + "ff");
         }
         private bool GetGPIO(CMBoardGPIOCfg cfg)
         {
@@ -456,7 +456,7 @@ namespace UniLib.Modules
                 }
                 // Board-health monitoring uses CM4DeviceModuleId, which GetErrorCfgs sets from
                 // sysCfg.
-                cM4Device.CM4DeviceTaskRun(CM4DeviceModuleId);
+                cm4Device.CM4DeviceTaskRun(CM4DeviceModuleId);
 
                 Task.Run(async () =>
                 {
@@ -566,7 +566,7 @@ namespace UniLib.Modules
                 {
                     return false;
                 }
-                if (_lefCfgs.ContainsKey(data.Name))
+                if (_ledCfgs.ContainsKey(data.Name))
                 {
                     // LED commands need at least one parameter; the GPIO path below reads
                     // Params[0] without this check.
@@ -792,11 +792,11 @@ namespace UniLib.Modules
         {
             try
             {
-                if (!_lefCfgs.ContainsKey(ledname))
+                if (!_ledCfgs.ContainsKey(ledname))
                 {
                     return;
                 }
-                CMBoardLedCfg cfg = _lefCfgs[ledname];
+                CMBoardLedCfg cfg = _ledCfgs[ledname];
                 lock (_status.LedList)
                 {
                     CMBoardLedSatus sta = _status.LedList.Find(a => a.ID == ledname);
@@ -827,7 +827,7 @@ namespace UniLib.Modules
                 try
                 {
                     List<string> runnames = new List<string>(Enum.GetNames(typeof(RUNState)));
-                    foreach (var cfg in _lefCfgs)
+                    foreach (var cfg in _ledCfgs)
                     {
                         // LEDs named after a RUNState are driven by SetRunState; all others follow
                         // the system value of the same name, with any value above 0 meaning on.
@@ -845,32 +845,32 @@ namespace UniLib.Modules
                     // "Standby" is used, and with no Standby LED configured the colour is left
                     // unchanged.
                     string tmpmode = "Standby";
-                    int tmppricate = 0;
+                    int tmppriority = 0;
                     lock (_status.LedList)
                     {
                         foreach (var status in _status.LedList)
                         {
-                            if (tmppricate < _lefCfgs[status.ID].Priority)
+                            if (tmppriority < _ledCfgs[status.ID].Priority)
                             {
-                                tmppricate = _lefCfgs[status.ID].Priority;
+                                tmppriority = _ledCfgs[status.ID].Priority;
                                 tmpmode = status.ID;
                             }
                         }
                     }
-                    if (!_lefCfgs.ContainsKey(tmpmode))
+                    if (!_ledCfgs.ContainsKey(tmpmode))
                     {
                         continue;
                     }
-                    CMBoardLedCfg cfgset = _lefCfgs[tmpmode];
+                    CMBoardLedCfg cfgset = _ledCfgs[tmpmode];
                     // RGB is hex text, and each channel is either fully on or off, e.g. "00ff80"
                     // lights green and blue.
                     int color = Convert.ToInt32(cfgset.RGB, 16);
-                    PinValue r1 = (color & 0xff0000) > 0;
-                    PinValue r2 = (color & 0x00ff00) > 0;
-                    PinValue r3 = (color & 0x0000ff) > 0;
-                    SetGPIO(led_red, r1);
-                    SetGPIO(led_green, r2);
-                    SetGPIO(led_blue, r3);
+                    PinValue red = (color & 0xff0000) > 0;
+                    PinValue green = (color & 0x00ff00) > 0;
+                    PinValue blue = (color & 0x0000ff) > 0;
+                    SetGPIO(led_red, red);
+                    SetGPIO(led_green, green);
+                    SetGPIO(led_blue, blue);
                     if (cfgset.IsBlink)
                     {
                         // Blinking shows the colour for BlinkMs, then turns it off; together with
