@@ -279,9 +279,8 @@ namespace UniLib.Modules
             }
             return false;
         }
-        private void InitGPIO(int id, PinMode direction)
+        private void InitGPIO(int pin, PinMode direction)
         {
-            int pin = id;
             // An already open pin is left as it is, so a second InitGPIO call does not change its
             // mode.
             if (!GPIOCtrl.IsPinOpen(pin))
@@ -295,16 +294,13 @@ namespace UniLib.Modules
         {
             try
             {
-                int val = 0;
                 // Bit3..Bit0 are read after undoing IsReverse and weighted 8/4/2/1; e.g. Bit3 and
                 // Bit0 active gives 9. Throws if any BCD pin was not resolved in Init, and the
                 // catch then reports 0.
-                val = 0
-                    + AConvert.ToInt32(GetGPIO(_status.BCD.Bit3) ^ _status.BCD.Bit3.IsReverse) * 8
+                return AConvert.ToInt32(GetGPIO(_status.BCD.Bit3) ^ _status.BCD.Bit3.IsReverse) * 8
                     + AConvert.ToInt32(GetGPIO(_status.BCD.Bit2) ^ _status.BCD.Bit2.IsReverse) * 4
                     + AConvert.ToInt32(GetGPIO(_status.BCD.Bit1) ^ _status.BCD.Bit1.IsReverse) * 2
                     + AConvert.ToInt32(GetGPIO(_status.BCD.Bit0) ^ _status.BCD.Bit0.IsReverse) * 1;
-                return val;
             }
             catch (Exception er)
             {
@@ -362,7 +358,6 @@ namespace UniLib.Modules
         {
             try
             {
-                bool ret = false;
                 if (_status.BCD.BitStep == null || _status.BCD.Bit0 == null
                     || _status.BCD.Bit1 == null || _status.BCD.Bit2 == null
                     || _status.BCD.Bit3 == null)
@@ -395,8 +390,7 @@ namespace UniLib.Modules
                     Thread.Sleep(100);
                 }
                 Log.Info($"<{_sysCfg.Name}> Step BCD(range={range}) value from {val} to {value}, step {diff} times");
-                ret = true;
-                return ret;
+                return true;
             }
             catch (Exception er)
             {
