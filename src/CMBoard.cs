@@ -72,9 +72,9 @@ namespace UniLib.Modules
         private Dictionary<int, Pca95x4> _gpioChips = new Dictionary<int, Pca95x4>();
         private Dictionary<string, CMBoardLedCfg> _ledCfgs = new Dictionary<string, CMBoardLedCfg>();
 
-        private CMBoardGPIOCfg led_red = new CMBoardGPIOCfg() { Addr = 0, BitIndex = 11 };
-        private CMBoardGPIOCfg led_green = new CMBoardGPIOCfg() { Addr = 0, BitIndex = 26 };
-        private CMBoardGPIOCfg led_blue = new CMBoardGPIOCfg() { Addr = 0, BitIndex = 6 };
+        private CMBoardGPIOCfg led_red = new CMBoardGPIOCfg() { Addr = 0, BitIndex = (int)CMBoardGPIOID.LED_RED };
+        private CMBoardGPIOCfg led_green = new CMBoardGPIOCfg() { Addr = 0, BitIndex = (int)CMBoardGPIOID.LED_GREEN };
+        private CMBoardGPIOCfg led_blue = new CMBoardGPIOCfg() { Addr = 0, BitIndex = (int)CMBoardGPIOID.LED_BLUE };
         private string _usrCfgFile = "";
         private string sysCfgPath = "";
         private List<IModule> _modules = new List<IModule>();
@@ -239,10 +239,9 @@ namespace UniLib.Modules
                 // green is left lit until the LED thread takes over.
                 if (_usrCfg.LedValid)
                 {
-                    // Pins 11, 26 and 6 must match led_red, led_green and led_blue above.
-                    InitGPIO(11, PinMode.Output);
-                    InitGPIO(26, PinMode.Output);
-                    InitGPIO(6, PinMode.Output);
+                    InitGPIO(led_red.BitIndex, PinMode.Output);
+                    InitGPIO(led_green.BitIndex, PinMode.Output);
+                    InitGPIO(led_blue.BitIndex, PinMode.Output);
                     SetGPIO(led_red, PinValue.High);
                     SetGPIO(led_green, PinValue.Low);
                     SetGPIO(led_blue, PinValue.Low);
